@@ -15,7 +15,7 @@ namespace ToolboxInstaller
         [STAThread]
         static void Main(string[] args)
         {
-            DTE dte = (DTE)System.Activator.CreateInstance(Type.GetTypeFromProgID("VisualStudio.DTE.10.0"), true);
+            DTE dte = (DTE)Microsoft.VisualBasic.Interaction.CreateObject("VisualStudio.DTE.10.0");
 
             using (Installer ir = new Installer(dte))
             {
@@ -63,7 +63,10 @@ namespace ToolboxInstaller
             if (dte != null)
             {
                 dte.Solution.Close(false);
-                Marshal.ReleaseComObject(dte);
+                if (Marshal.IsComObject(dte))
+                {
+                    Marshal.ReleaseComObject(dte);
+                }
             }
 
             // Passing null unregisters this filter.

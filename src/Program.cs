@@ -99,9 +99,9 @@ namespace ToolboxInstaller
             {
                 foreach (ToolBoxItem tbitem in tab.ToolBoxItems)
                 {
-                    // Install names items by file name only, so the file name must be passed here,
-                    // not the full path. Every item with that name is deleted.
-                    if (tbitem.Name == path)
+                    // Install names items by file name only, so items are matched by the file name
+                    // of path, given in full or not. Every item with that name is deleted.
+                    if (tbitem.Name == Path.GetFileName(path))
                     {
                         tbitem.Delete();
                     }

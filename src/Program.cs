@@ -36,6 +36,8 @@ namespace ToolboxInstaller
     public class Installer : IOleMessageFilter, IDisposable
     {
         DTE dte;
+        string tempFile;
+        string projPath;
 
         IOleMessageFilter oldOleFilter = null;
         [DllImport("ole32.dll")]
@@ -73,6 +75,15 @@ namespace ToolboxInstaller
             CoRegisterMessageFilter(null, out oldOleFilter);
             GC.Collect();
             GC.WaitForPendingFinalizers();
+
+            if (projPath != null)
+            {
+                File.Delete(tempFile);
+                if (Directory.Exists(projPath))
+                {
+                    Directory.Delete(projPath, true);
+                }
+            }
         }
 
         void IDisposable.Dispose()
@@ -113,9 +124,10 @@ namespace ToolboxInstaller
         {
             // GetTempFileName also creates an empty .tmp file. Only its base name is reused, so
             // "tmp3F2A.tmp" gives a project folder "tmp3F2A" in the temp directory, separate from
-            // that file.
-            string name = System.IO.Path.GetFileNameWithoutExtension(Path.GetTempFileName());
-            string projPath = string.Format(@"{0}{1}", Path.GetTempPath(), name);
+            // that file. Dispose deletes both.
+            tempFile = Path.GetTempFileName();
+            string name = System.IO.Path.GetFileNameWithoutExtension(tempFile);
+            projPath = string.Format(@"{0}{1}", Path.GetTempPath(), name);
 
             Solution2 solution = (Solution2)dte.Solution;
             string template = solution.GetProjectTemplate("WindowsApplication.zip", "CSharp");

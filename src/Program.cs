@@ -91,7 +91,7 @@ namespace ToolboxInstaller
             this.Dispose();
         }
 
-        public void Uninstall(string control, string path)
+        public void Uninstall(string tabName, string path)
         {
             Window window = dte.Windows.Item(Constants.vsWindowKindToolbox);
             ToolBox toolbox = (ToolBox)window.Object;
@@ -99,7 +99,7 @@ namespace ToolboxInstaller
 
             foreach (ToolBoxTab t in toolbox.ToolBoxTabs)
             {
-                if (t.Name == control)
+                if (t.Name == tabName)
                 {
                     tab = t;
                     break;
@@ -120,7 +120,7 @@ namespace ToolboxInstaller
             }
         }
 
-        public void Install(string control, string path)
+        public void Install(string tabName, string path)
         {
             // GetTempFileName also creates an empty .tmp file. Only its base name is reused, so
             // "tmp3F2A.tmp" gives a project folder "tmp3F2A" in the temp directory, separate from
@@ -140,7 +140,7 @@ namespace ToolboxInstaller
             ToolBoxTab tab = null;
             foreach (ToolBoxTab t in toolbox.ToolBoxTabs)
             {
-                if (t.Name == control)
+                if (t.Name == tabName)
                 {
                     tab = t;
                     break;
@@ -148,7 +148,7 @@ namespace ToolboxInstaller
             }
             if (tab == null)
             {
-                tab = toolbox.ToolBoxTabs.Add(control);
+                tab = toolbox.ToolBoxTabs.Add(tabName);
             }
             tab.Activate();
             tab.ToolBoxItems.Add(Path.GetFileName(path), Path.GetFullPath(path), vsToolBoxItemFormat.vsToolBoxItemFormatDotNETComponent);

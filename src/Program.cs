@@ -126,7 +126,7 @@ namespace ToolboxInstaller
             // "tmp3F2A.tmp" gives a project folder "tmp3F2A" in the temp directory, separate from
             // that file. Dispose deletes both.
             tempFile = Path.GetTempFileName();
-            string name = System.IO.Path.GetFileNameWithoutExtension(tempFile);
+            string name = Path.GetFileNameWithoutExtension(tempFile);
             projPath = string.Format(@"{0}{1}", Path.GetTempPath(), name);
 
             Solution2 solution = (Solution2)dte.Solution;
